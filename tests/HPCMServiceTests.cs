@@ -11,6 +11,34 @@ using Xunit;
 namespace IXVEVO.HPCM.Tests
 {
     /// <summary>
+    /// A provider type that cannot be created, declared before the provider that derives from it;
+    /// the tests copy their own DLL into the PkiProviders folder, so both are scanned.
+    /// </summary>
+    public abstract class AbstractTestProvider : IPkiProvider
+    {
+        public AuthenticationType PKIAuthenticationType { get { return AuthenticationType.None; } }
+
+        public string PkiProviderName { get { return "DerivedTestProvider"; } }
+
+        public List<PkiExtendedParamters> ExtendedParameters { get { return new List<PkiExtendedParamters>(); } }
+
+        public bool CanGenerateCsr { get { return false; } }
+
+        public void Initialize(log4net.ILog logger)
+        {
+        }
+
+        public CertificateEnrollResult Enroll(CertificateEnrollData certificateEnrollData)
+        {
+            return new CertificateEnrollResult { PkiProviderName = this.PkiProviderName, Status = RequestStatus.Success };
+        }
+    }
+
+    public class DerivedTestProvider : AbstractTestProvider
+    {
+    }
+
+    /// <summary>
     /// The jobs of the library through HPCMService.Instance, with the stand-in StubCa provider in
     /// the PkiProviders folder. The singleton is shared, so events are matched by ClientRequestId.
     /// </summary>
@@ -47,6 +75,13 @@ namespace IXVEVO.HPCM.Tests
             Assert.Equal(RequestStatus.Failure, result.Status);
             Assert.NotNull(result.Exception);
             Assert.Equal(string.Empty, result.SignedCertString);
+        }
+
+        [Fact]
+        public void ProviderAfterATypeThatCannotBeCreatedIsListedAndEnrolls()
+        {
+            Assert.Contains(HPCMService.Instance.GetProviders(), p => p.PkiProviderName == "DerivedTestProvider");
+            Assert.Equal(RequestStatus.Success, Enroll("DerivedTestProvider").Single().Status);
         }
 
         [Fact]

@@ -40,14 +40,14 @@ namespace IXVEVO.HPCM.Provider
                     var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
                     if (providerTypes != null)
                     {
-                        try
+                        foreach (Type providerType in providerTypes)
                         {
-                            foreach (Type providerType in providerTypes)
+                            try
                             {
                                 PkiProviderInfo pkiProInfo = new PkiProviderInfo();
                                 // A new provider instance is created only to read its description.
                                 // The type needs a public parameterless constructor, otherwise the
-                                // catch skips the remaining types in that assembly.
+                                // catch skips that type.
                                 IPkiProviderInfo pkiProvider = Activator.CreateInstance(providerType) as IPkiProviderInfo;
                                 if (pkiProvider != null)
                                 {
@@ -59,12 +59,12 @@ namespace IXVEVO.HPCM.Provider
                                     HPCMLog.Logger.Debug("GetProvidersList : Added Provider - " + pkiProvider.PkiProviderName);
                                 }
                             }
-                            HPCMLog.Logger.Debug("GetProvidersList : Added Providers Count - " + pkiProviderInfoList.Count);
+                            catch (Exception ex)
+                            {
+                                HPCMLog.Logger.Error(string.Format("Error while retreiving Provider: {0}.", ex.Message));
+                            }
                         }
-                        catch (Exception ex)
-                        {
-                            HPCMLog.Logger.Error(string.Format("Error while retreiving Provider: {0}.", ex.Message));
-                        }
+                        HPCMLog.Logger.Debug("GetProvidersList : Added Providers Count - " + pkiProviderInfoList.Count);
                     }
                 }
                 catch (Exception ex)
@@ -125,9 +125,9 @@ namespace IXVEVO.HPCM.Provider
                     var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
                     if (providerTypes != null)
                     {
-                        try
+                        foreach (Type providerType in providerTypes)
                         {
-                            foreach (Type providerType in providerTypes)
+                            try
                             {
                                 if (providerType != null)
                                 {
@@ -138,10 +138,10 @@ namespace IXVEVO.HPCM.Provider
                                     }
                                 }
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            HPCMLog.Logger.Error(string.Format("Error while retreiving Provider: {0}.", ex.Message));
+                            catch (Exception ex)
+                            {
+                                HPCMLog.Logger.Error(string.Format("Error while retreiving Provider: {0}.", ex.Message));
+                            }
                         }
                     }
                     else
