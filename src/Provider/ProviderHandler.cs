@@ -19,23 +19,23 @@ namespace IXVEVO.HPCM.Provider
         /// this name counts, whatever its namespace.
         /// </summary>
         private string PkiProviderInterface = "IPkiProvider";
-        private List<Assembly> SettingsAssemblies;
+        private List<Assembly> ProviderAssemblies;
         public ProviderHandler()
         {
-            this.SettingsAssemblies = GetExternalProviderAssemblies();
+            this.ProviderAssemblies = GetExternalProviderAssemblies();
             // This assembly is added after the external plugins, so in a name lookup a plugin
             // provider with the same name takes precedence.
-            this.SettingsAssemblies.Add(System.Reflection.Assembly.GetExecutingAssembly());
+            this.ProviderAssemblies.Add(System.Reflection.Assembly.GetExecutingAssembly());
         }
 
         internal List<IPkiProviderInfo> GetProvidersList()
         {
             List<IPkiProviderInfo> pkiProviderInfoList = new List<IPkiProviderInfo>();
-            foreach (Assembly SettingsAssembly in this.SettingsAssemblies)
+            foreach (Assembly providerAssembly in this.ProviderAssemblies)
             {
                 try
                 {
-                    Type[] allTypes = SettingsAssembly.GetTypes();
+                    Type[] allTypes = providerAssembly.GetTypes();
                     // Where never returns null, so the null check below always passes.
                     var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
                     if (providerTypes != null)
@@ -98,16 +98,16 @@ namespace IXVEVO.HPCM.Provider
             // fails.
             DirectoryInfo directory = new DirectoryInfo(pluginLocation + "\\PkiProviders");
             FileInfo[] PluginFiles = directory.GetFiles("*.dll", SearchOption.TopDirectoryOnly);
-            List<Assembly> SettingsAssemblies = new List<Assembly>();
+            List<Assembly> providerAssemblies = new List<Assembly>();
             foreach (var file in PluginFiles)
             {
                 // Loading by assembly name rather than by path means resolution follows the normal
                 // probing rules. One DLL that cannot be read fails the whole scan.
                 AssemblyName assemblyName = AssemblyName.GetAssemblyName(file.FullName);
-                SettingsAssemblies.Add(AppDomain.CurrentDomain.Load(assemblyName));
+                providerAssemblies.Add(AppDomain.CurrentDomain.Load(assemblyName));
                 HPCMLog.Logger.Debug("GetExternalProviderAssemblies : Assembly Found - " + assemblyName.FullName);
             }
-            return SettingsAssemblies;
+            return providerAssemblies;
         }
 
         /// <summary>
@@ -116,12 +116,12 @@ namespace IXVEVO.HPCM.Provider
         /// </summary>
         private IPkiProvider GetProviderByProviderName(string providerName)
         {
-            foreach (Assembly SettingsAssembly in this.SettingsAssemblies)
+            foreach (Assembly providerAssembly in this.ProviderAssemblies)
             {
                 try
                 {
 
-                    Type[] allTypes = SettingsAssembly.GetTypes();
+                    Type[] allTypes = providerAssembly.GetTypes();
                     var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
                     if (providerTypes != null)
                     {
@@ -146,7 +146,7 @@ namespace IXVEVO.HPCM.Provider
                     }
                     else
                     {
-                        HPCMLog.Logger.Error(string.Format("No IPkiProvider implementation found in Assembly : {0}", SettingsAssembly.FullName));
+                        HPCMLog.Logger.Error(string.Format("No IPkiProvider implementation found in Assembly : {0}", providerAssembly.FullName));
                     }
                 }
                 catch (Exception ex)
