@@ -37,7 +37,7 @@ namespace IXVEVO.HPCM.Provider
                 {
                     Type[] allTypes = providerAssembly.GetTypes();
                     // Where never returns null, so the null check below always passes.
-                    var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
+                    var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).ToList();
                     if (providerTypes != null)
                     {
                         foreach (Type providerType in providerTypes)
@@ -122,7 +122,7 @@ namespace IXVEVO.HPCM.Provider
                 {
 
                     Type[] allTypes = providerAssembly.GetTypes();
-                    var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).Select(s => s).ToList();
+                    var providerTypes = allTypes.Where(a => a.GetInterface(this.PkiProviderInterface) != null).ToList();
                     if (providerTypes != null)
                     {
                         foreach (Type providerType in providerTypes)
