@@ -166,12 +166,10 @@ namespace IXVEVO.HPCM
         private void Execute(CertificateEnrollData request)
         {
             HPCMResultEventArgs respArgs = new HPCMResultEventArgs(request.ClientRequestId);
-            CertificateEnrollResult enrollResponse = null;
             try
             {
                 IXVEVO.HPCM.Provider.ProviderHandler providerHandler = new IXVEVO.HPCM.Provider.ProviderHandler();
-                enrollResponse = providerHandler.DoEnroll(request);
-                this.ParseCertResponse(respArgs, enrollResponse);
+                this.ParseCertResponse(respArgs, providerHandler.DoEnroll(request));
             }
             catch (Exception ex)
             {
